@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace CommonLibraries
+{
+    public partial class SmugMugApiV2
+    {
+        /// <summary>
+        /// Returns a dictionary of album URIs mapped to the album URL path and album name, separated by a semicolon, for the authenticated user.
+        /// </summary>
+        /// <returns>A dictionary of album URIs mapped to "UrlPath;Name" for the authenticated user.</returns>
+        public Dictionary<string, string> GetAlbumNames()
+        {
+            // get the authenticated user and its album URI
+            dynamic aurh = JToken.Parse(ApiRequest("/api/v2!authuser", null, "GET", "application/json"));
+            dynamic resp = aurh.Response.User;
+            dynamic uri = resp.Uris;
+            string urlstr = uri.UserAlbums.Uri;
+            string nde = uri.Node.Uri;
+            string flurl = uri.Folder.Uri;
+            string requestURL = urlstr;
+            Dictionary<string, string> albumNames = new Dictionary<string, string>();
+
+            // additional parameters to add in
+            Dictionary<string, string> parameters = new Dictionary<string, string>()
+            {
+                { "Order", "Date Added (Descending)" },
+                { "_filter", "Uri,UrlPath" },
+                { "_verbosity", "1" },
+                { "_shorturis", "" },
+                { "_filteruri", "" }
+            };
+
+            // add parameters to end of url
+            if (parameters != null && parameters.Count > 0)
+            {
+                string sParameter = "";
+                foreach (KeyValuePair<string, string> sPair in parameters)
+                {
+                    if (!string.IsNullOrEmpty(sParameter))
+                    {
+                        sParameter += "&";
+                    }
+                    sParameter += sPair.Key + "=" + OAuthManager.UrlEncode(sPair.Value);
+                }
+                if (requestURL.Contains("?"))
+                {
+                    requestURL += "&" + sParameter;
+                }
+                else
+                {
+                    requestURL += "?" + sParameter;
+                }
+            }
+
+            // add albums to dictionary
+            while (albumNames.Count < 100)
+            {
+                // request the current page of albums
+                dynamic resultP = JToken.Parse(ApiRequest(requestURL, null, "GET", "application/json"));
+                dynamic resp2 = resultP.Response != null ? resultP.Response : null;
+
+                // stop when there is no response
+                if (resp2 == null)
+                {
+                    break;
+                }
+
+                // A JSON array
+                dynamic albums = resp2.Album != null ? resp2.Album : null;
+                dynamic netpg = resp2.Pages != null ? resp2.Pages : null;
+
+                // section handles everything if albums doesn't equal null
+                if (albums != null)
+                {
+                    foreach (dynamic album in albums)
+                    {
+                        String key = album.Uri;
+                        String val = album.UrlPath + ";" + album.Name;
+                        albumNames.Add(key, val);
+                    }
+                }
+
+                // handle pages if netpg doesn't equal null, otherwise stop
+                if (netpg != null && resp2.Pages.NextPage != null)
+                {
+                    requestURL = netpg.NextPage;
+                }
+                else
+                {
+                    break;
+                }
+            }
+
+            return albumNames;
+        }
+    }
+}
