@@ -72,8 +72,8 @@ namespace ImageProcessing
                         String.Format("\"{0}\"", sourceFilePath),
                         String.Format("\"{0}\"", destinationFilePath),
                         args);
-                    string log = Converter.LaunchConverter(convArgs);
-                    ThrowExceptionIfFileDoesNotExist(destinationFilePath, "The conversion is failed.", log, convArgs);
+                    string log360 = Converter.LaunchConverter(convArgs);
+                    ThrowExceptionIfFileDoesNotExist(destinationFilePath, "The conversion is failed.", log360, convArgs);
                 }
 
 
