@@ -43,6 +43,7 @@ namespace CommonLibraries {
                     jsonFolder.Privacy = albumPrivacy;
                     string folderJson = jsonFolder.ToString();
                     string folderAlbumsUrl = folderUri + "!folders";
+                    this.ApiRequest(folderAlbumsUrl, folderJson, "POST", "application/json");
                     folderUri += "/" + partName;
                 }
             }

@@ -16,6 +16,19 @@ namespace CommonLibraries
     {
     public partial class SmugMugApiV2
         {
+        private readonly string _apiKey;
+        private readonly string _apiSecret;
+        private readonly string _accessToken;
+        private readonly string _tokenSecret;
+
+        public SmugMugApiV2(string apiKey, string apiSecret, string accessToken, string tokenSecret)
+            {
+            _apiKey = apiKey;
+            _apiSecret = apiSecret;
+            _accessToken = accessToken;
+            _tokenSecret = tokenSecret;
+            }
+
         private string GetUrlName(string name)
             {
             var rgx = new Regex ("[^a-zA-Z0-9]");
@@ -68,7 +81,7 @@ namespace CommonLibraries
 
         private string ApiRequest(string uri, string content = null, string method = "GET", string contentType = "application/json")
             {
-            string url = "https://api.smugmug.com" + uri;
+            string url = (System.Configuration.ConfigurationManager.AppSettings["SmugMugApiUrl"] ?? "https://api.smugmug.com") + uri;
             if (uri.StartsWith ("http"))
                 {
                 url = uri;
@@ -122,7 +135,7 @@ namespace CommonLibraries
 
         public string UploadRequest(string filename, byte[] postData, string albumUri, string contentType = null)
             {
-            string url = "https://upload.smugmug.com";
+            string url = System.Configuration.ConfigurationManager.AppSettings["SmugMugUploadUrl"] ?? "https://upload.smugmug.com";
             OAuthManager manager = new OAuthManager (_apiKey, _apiSecret, _accessToken, _tokenSecret);
             string authzHeader = manager.GenerateAuthzHeader (url, "POST");
 

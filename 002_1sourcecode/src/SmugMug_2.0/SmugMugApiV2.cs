@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 using System.Linq;
 using Newtonsoft.Json;
-using Ini;
 using System.Runtime.Serialization.Json;
 using Ionic.Zip;
 using EventHandler = System.EventHandler;
