@@ -52,14 +52,14 @@ namespace ImageProcessing
                 Bitmap quantized = null;
                 // convert this frame to use a 256 (or less) color palette
 
-                var image = new MagickImage(frame);
+                var image = new MagickImage(ImageUtils.GetImage(frame, null));
                 image.Quantize(new QuantizeSettings()
                 {
                    Colors = 256,
                    DitherMethod = DitherMethod.FloydSteinberg
                 });
 
-                quantized = image.ToBitmap();
+                quantized = new Bitmap(new MemoryStream(image.ToByteArray(MagickFormat.Png)));
                 image.Dispose();
                 
                 int d = (frameDurations != null && c < frameDurations.Count) ? frameDurations[c] : delayPerFrame;
@@ -104,11 +104,12 @@ namespace ImageProcessing
                 double totalSeconds = 0;
                 for (int i = 0; i < numframes; i++)
                 {
-                    // Delay
-                    int frameDelay = BitConverter.ToInt32(times, 4 * i);
-                    totalSeconds += (double)frameDelay / (double)100;
-
                     gifImg.SelectActiveFrame(FrameDimension.Time, i);
+
+                    // Delay (GDI+ lists every frame's, libgdiplus only the selected frame's)
+                    if (times.Length <= 4 * i) times = gifImg.GetPropertyItem(0x5100).Value;
+                    int frameDelay = BitConverter.ToInt32(times, times.Length > 4 * i ? 4 * i : 0);
+                    totalSeconds += (double)frameDelay / (double)100;
 
                     fname = Path.Combine(tmpFolder, String.Format("{0:0000}.gif", i + 1));
 
