@@ -155,13 +155,13 @@ namespace ImageProcessing
                 string labelAttachA = "[0:a]";
                 if(String.IsNullOrEmpty(promoInfo.AudioFormat))
                 {
-                    aevalPromo = string.Format(NumberFormatInfo.InvariantInfo, "aevalsrc=0:0::d={0:0.00000}[promosilence]; ", 
+                    aevalPromo = string.Format(NumberFormatInfo.InvariantInfo, "aevalsrc=0|0:d={0:0.00000}[promosilence]; ", 
                         promoInfo.Duration.TotalSeconds);
                     labelAttachA = "[promosilence]";
                 }
                 if (String.IsNullOrEmpty(sourceInfo.AudioFormat))
                 {
-                    aevalTarget = string.Format(NumberFormatInfo.InvariantInfo, "aevalsrc=0:0::d={0:0.00000}[videosilence]; ",
+                    aevalTarget = string.Format(NumberFormatInfo.InvariantInfo, "aevalsrc=0|0:d={0:0.00000}[videosilence]; ",
                         sourceInfo.Duration.TotalSeconds);
                     labelAttachApromo = "[videosilence]";
                 }
@@ -191,13 +191,13 @@ namespace ImageProcessing
                 string labelAttachA = "[0:a]";
                 if (String.IsNullOrEmpty(promoInfo.AudioFormat))
                 {
-                    aevalPromo = string.Format(NumberFormatInfo.InvariantInfo, "aevalsrc=0:0::d={0:0.00000}[promosilence]; ",
+                    aevalPromo = string.Format(NumberFormatInfo.InvariantInfo, "aevalsrc=0|0:d={0:0.00000}[promosilence]; ",
                         promoInfo.Duration.TotalSeconds);
                     labelAttachA = "[promosilence]";
                 }
                 if (String.IsNullOrEmpty(sourceInfo.AudioFormat))
                 {
-                    aevalTarget = string.Format(NumberFormatInfo.InvariantInfo, "aevalsrc=0:0::d={0:0.00000}[videosilence]; ",
+                    aevalTarget = string.Format(NumberFormatInfo.InvariantInfo, "aevalsrc=0|0:d={0:0.00000}[videosilence]; ",
                         sourceInfo.Duration.TotalSeconds);
                     labelAttachApromo = "[videosilence]";
                 }

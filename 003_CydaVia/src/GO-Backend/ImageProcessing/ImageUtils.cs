@@ -185,7 +185,7 @@ namespace ImageProcessing
 			}
 			string sourceDir = Path.GetDirectoryName(sourceImageAbsPath);
 
-			if (!sourceDir.EndsWith("\\" + Thumbs_folder))
+			if (!sourceDir.EndsWith(Path.DirectorySeparatorChar + Thumbs_folder))
 				sourceDir = Path.Combine(sourceDir, Thumbs_folder);
 			if (!Directory.Exists(sourceDir))
 				Directory.CreateDirectory(sourceDir);
