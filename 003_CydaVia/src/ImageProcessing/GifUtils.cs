@@ -151,7 +151,7 @@ namespace ImageProcessing
             int frameId = frameNumber - 1; //we pass frame numbers in 1 indexes, so convert to array indexes
             originalImage.SelectActiveFrame(FrameDimension.Time, frameId);
 
-            MemoryStream streamOut = ImageUtils.ResizeImage(originalImage, originalImage.Width, originalImage.Height, originalImage.PixelFormat, ImageFormat.Jpeg);
+            MemoryStream streamOut = ImageUtils.ResizeImage(originalImage, originalImage.Width, originalImage.Height, PixelFormat.Format24bppRgb, ImageFormat.Jpeg);
             streamOut.Seek(0, SeekOrigin.Begin);
             File.WriteAllBytes(outputFilename, streamOut.ToArray());
             streamOut.Dispose();
