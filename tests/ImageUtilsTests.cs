@@ -143,4 +143,125 @@ public class ImageUtilsTests
             }
         }
     }
+
+    private static string ThreeFrameGif(TestFolder folder, string name)
+    {
+        var frames = new List<string>
+        {
+            folder.Image("red.png", 120, 80, Color.Red, ImageFormat.Png),
+            folder.Image("green.png", 120, 80, Color.Lime, ImageFormat.Png),
+            folder.Image("blue.png", 120, 80, Color.Blue, ImageFormat.Png)
+        };
+        GifUtils.CreateGif(frames, 10, folder.File(name));
+        return folder.File(name);
+    }
+
+    [Fact]
+    public void GifThumbnailsStayAnimatedWithTheOverlayOrShowTheFrameTheNameGives()
+    {
+        using (var folder = new TestFolder())
+        {
+            string gif = ThreeFrameGif(folder, "anim [2-3].gif");
+            byte[] full = ImageUtils.GetImage(gif, "event1", null, null, ImageResolution.FullSizeThumb, gifOverlay: TestFolder.Overlay(120, 80, Color.Yellow));
+            using (var images = new MagickImageCollection(full))
+            {
+                Assert.Equal(3, images.Count);
+                Assert.Equal(MagickFormat.Gif, images[0].Format);
+                IMagickColor<byte> overlaid = images[2].GetPixels().GetPixel(20, 20).ToColor();
+                Assert.True(overlaid.R > 200 && overlaid.G > 200 && overlaid.B < 60, overlaid.ToString());
+            }
+
+            using (Bitmap small = Load(ImageUtils.GetImage(gif, "event1", null, null, ImageResolution.SmallThumb)))
+            {
+                Color middle = small.GetPixel(small.Width / 2, small.Height / 2);
+                Assert.True(middle.G > 200 && middle.R < 60, middle.ToString());
+            }
+
+            string frame = folder.File("frame3.jpg");
+            GifUtils.SaveGifFrame(gif, 7, frame);
+            using (var image = new Bitmap(frame))
+            {
+                Assert.True(image.GetPixel(60, 60).B > 200 && image.GetPixel(60, 60).R < 60);
+            }
+        }
+    }
+
+    [Fact]
+    public void PrintVariantCustomSizeAndTestModeOverlay()
+    {
+        using (var folder = new TestFolder())
+        {
+            string source = folder.Image("portrait.jpg", 300, 600, Color.White, ImageFormat.Jpeg);
+            File.Copy(folder.Image("print.jpg", 300, 600, Color.Blue, ImageFormat.Jpeg), source + ImageUtils.PrintExt);
+
+            string print = ImageUtils.GetImageFilename(source, "event1", null, null, ImageResolution.SmallThumb, isPrintImage: true);
+            Assert.EndsWith(".jpg" + ImageUtils.PrintExt, print);
+            using (var image = new Bitmap(print))
+            {
+                Assert.Equal(new Size(81, 162), image.Size);
+                Assert.True(image.GetPixel(40, 100).B > 200 && image.GetPixel(40, 100).R < 60);
+            }
+
+            byte[] testMode = TestFolder.Overlay(100, 100, Color.Red);
+            using (Bitmap custom = Load(ImageUtils.GetImage(source, "event2", null, null, null, testMode, null, customImageSize: new Size(100, 100))))
+            {
+                Assert.Equal(new Size(50, 100), custom.Size);
+                Assert.True(custom.GetPixel(10, 30).R > 200 && custom.GetPixel(10, 30).G < 60);
+            }
+            // a box larger than the image keeps the image's size
+            using (Bitmap custom = Load(ImageUtils.GetImage(source, "event3", null, null, null, customImageSize: new Size(1000, 1000))))
+            {
+                Assert.Equal(new Size(300, 600), custom.Size);
+            }
+        }
+    }
+
+    [Fact]
+    public void AllThumbnailsAreMadeFoundAndDeletedByEvent()
+    {
+        using (var folder = new TestFolder())
+        {
+            string source = folder.Image("photo.png", 400, 300, Color.White, ImageFormat.Png);
+            Assert.False(ImageUtils.DoAllThumbnailsForImageExist("event1", source));
+            ImageUtils.GenerateAllThumbnailsForImage("event1", source, null, null, null, null, null);
+            ImageUtils.GenerateAllThumbnailsForImage("event2", source, null, null, null, null, null);
+            Assert.True(ImageUtils.DoAllThumbnailsForImageExist("event1", source));
+            Assert.Equal(File.ReadAllBytes(ImageUtils.GetThumbPath(source, "event1", ImageResolution.LargeSizeThumb)),
+                ImageUtils.GetSourceData(source, "event1", null, null));
+
+            string eventId = "00000000-0000-0000-0000-00000000e001";
+            ImageUtils.GenerateAllThumbnailsForImage(eventId, source, null, null, null, null, null);
+            ImageUtils.DeleteThumnailsForEvent(folder.Path, new Guid(eventId));
+            Assert.False(ImageUtils.DoAllThumbnailsForImageExist(eventId, source));
+            Assert.True(ImageUtils.DoAllThumbnailsForImageExist("event2", source));
+
+            ImageUtils.DeleteAllThumbnails(folder.Path);
+            Assert.Empty(Directory.GetFiles(Path.Combine(folder.Path, ImageUtils.Thumbs_folder)));
+        }
+    }
+
+    [Fact]
+    public void OverlayIsChosenByShapeAndImagesConvert()
+    {
+        byte[] portrait = TestFolder.Overlay(50, 50, Color.Lime);
+        byte[] landscape = TestFolder.Overlay(50, 50, Color.Red);
+        using (var tall = new Bitmap(100, 200))
+        using (var wide = new Bitmap(200, 100))
+        {
+            Image tallOverlaid = ImageUtils.PrepareOverlayImage("tall.jpg", tall, portrait, landscape);
+            Image wideOverlaid = ImageUtils.PrepareOverlayImage("wide.jpg", wide, portrait, landscape);
+            Image gifOverlaid = ImageUtils.PrepareOverlayImage("wide.gif", wide, portrait, landscape, gifOverlay: portrait);
+            Assert.Equal(Color.Lime.ToArgb(), ((Bitmap)tallOverlaid).GetPixel(10, 10).ToArgb());
+            Assert.Equal(Color.Red.ToArgb(), ((Bitmap)wideOverlaid).GetPixel(10, 10).ToArgb());
+            Assert.Equal(Color.Lime.ToArgb(), ((Bitmap)gifOverlaid).GetPixel(10, 10).ToArgb());
+            Assert.Same(wide, ImageUtils.PrepareOverlayImage("wide.jpg", wide, portrait, null));
+
+            byte[] jpeg = ImageUtils.GetImage(wideOverlaid, ImageResolution.SmallThumb, ImageFormat.Jpeg);
+            using (Image back = ImageUtils.ImageFromByte(jpeg))
+            {
+                Assert.Equal(new Size(216, 108), back.Size);
+                Assert.Equal(ImageFormat.Jpeg.Guid, ImageUtils.ImageFromByte(ImageUtils.ImageToByteArray(back)).RawFormat.Guid);
+            }
+        }
+    }
 }
