@@ -96,7 +96,7 @@ namespace VideoProcessing
         videoFileInfo.Framerate = framerate;
       }
 
-      Regex videoRotationRegex = new Regex(@"rotate\s+: ([0-9\-]+)");
+      Regex videoRotationRegex = new Regex(@"(?:rotate\s+:|displaymatrix: rotation of) ([0-9\-]+)");
       match = videoRotationRegex.Match(input);
       if (match.Success)
       {
