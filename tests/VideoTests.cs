@@ -47,13 +47,19 @@ public class VideoTests : IDisposable
     }
 
     [Fact]
-    public void ParseSwapsWidthAndHeightOfARotatedStream()
+    public void RotatedStreamsSwapWidthAndHeight()
     {
-        VideoFileInfo info = VideoFileInfo.Parse("  Duration: 00:01:02.50, start: 0.000000, bitrate: 1200 kb/s" +
+        // today's ffmpeg prints a display matrix
+        string rotated = _folder.File("rotated.mp4");
+        _converter.LaunchConverter2(string.Format("-i \"{0}\" -c copy -metadata:s:v:0 rotate=90 -y \"{1}\"", Video("clip.mp4", 320, 240, 0.5), rotated));
+        VideoFileInfo info = _converter.GetVideoFileInfo(rotated);
+        Assert.Equal(new Size(240, 320), new Size(info.Width, info.Height));
+
+        // older ones a rotate tag
+        info = VideoFileInfo.Parse("  Duration: 00:01:02.50, start: 0.000000, bitrate: 1200 kb/s" +
             "    Stream #0:0(und): Video: h264 (High), yuv420p, 1920x1080, 1000 kb/s, 29.97 fps" +
             "    Metadata:      rotate          : 90");
-        Assert.Equal(1080, info.Width);
-        Assert.Equal(1920, info.Height);
+        Assert.Equal(new Size(1080, 1920), new Size(info.Width, info.Height));
         Assert.Equal(62.5, info.Duration.TotalSeconds);
         Assert.Equal(1200, info.BitRate);
         Assert.Null(info.AudioFormat);
@@ -144,22 +150,23 @@ public class VideoTests : IDisposable
         File.WriteAllText(notAVideo, "not a video");
         var e = Assert.Throws<VideoConverterException>(() => VideoUtils.ConvertVideoFile(notAVideo, null, null, _folder.File("none.mp4")));
         Assert.Contains("Invalid data", e.Log);
-        Assert.Contains("broken.avi", e.ToString());
+        Assert.Contains("[VIDEO CONVERTER ARGUMENTS]", e.ToString());
+        Assert.Contains("[VIDEO CONVERTER LOG]", e.ToString());
     }
 
     [Fact]
     public void Video360GetsTheSphericalAtomInItsVideoTrack()
     {
+        // a final mp4 is copied, anything else converted; ffmpeg reads the atom as the video stream's side data
         string[] sources = { Video("pano.360.mp4", 320, 160, 0.5), Video("pano.3603d.avi", 320, 320, 0.5) };
-        string[] modes = { "mono", "top-bottom" };
         for (int i = 0; i < sources.Length; i++)
         {
             string output = _folder.File("out" + i + ".mp4");
             VideoUtils.ConvertVideoFile(sources[i], null, null, output);
 
-            // ffmpeg reads the atom as the video stream's side data
             string log = _converter.LaunchConverter(string.Format("-i \"{0}\"", output));
             Assert.Contains("spherical: equirectangular", log);
+            Assert.Equal(i == 1, log.Contains("stereo3d: top and bottom"));
             Assert.Equal("h264", _converter.GetVideoFileInfo(output).VideoFormat);
         }
     }
