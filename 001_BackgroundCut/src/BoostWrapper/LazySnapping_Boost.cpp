@@ -14,15 +14,18 @@ typedef adjacency_list<vecS, vecS, directedS,
     property<vertex_color_t, default_color_type,
     property<vertex_distance_t, long,
     property<vertex_predecessor_t, Traits::edge_descriptor> > >,
-    property<edge_capacity_t, double,
-    property<edge_residual_capacity_t, double,
+    property<edge_capacity_t, long,
+    property<edge_residual_capacity_t, long,
     property<edge_reverse_t, Traits::edge_descriptor> > > > Graph;
 
-static const double Infinite = 1e9;
-// Weight of the neighbour edges against the terminal edges (which lie in 0..1).
+// Capacities are whole numbers (a likeness of 1 is Scale). Scale is odd, so that a pixel's two terminal
+// edges never cancel out: a flat region of pixels without a side makes the max-flow crawl.
+static const long Scale = 999;
+static const long Infinite = 1000000000;
+// Weight of the neighbour edges against the terminal edges.
 static const double Lambda = 1.0;
 
-static void AddEdgePair(Graph &graph, int from, int to, double capacity, double reverseCapacity)
+static void AddEdgePair(Graph &graph, int from, int to, long capacity, long reverseCapacity)
 {
     Traits::edge_descriptor edge = add_edge(from, to, graph).first;
     Traits::edge_descriptor reverse = add_edge(to, from, graph).first;
@@ -40,7 +43,7 @@ static double SquaredColourDistance(const unsigned char *a, const unsigned char 
 
 static double NearestColourDistance(const unsigned char *pixel, const std::vector<const unsigned char *> &seeds)
 {
-    double nearest = Infinite;
+    double nearest = 1e9;
     for (size_t i = 0; i < seeds.size(); i++)
         nearest = std::min(nearest, SquaredColourDistance(pixel, seeds[i]));
     return std::sqrt(nearest);
@@ -96,17 +99,18 @@ extern "C" void lazysnapping_run_maxflow(const unsigned char *image, int width, 
                 double toFore = NearestColourDistance(p, foreColours);
                 double toBack = NearestColourDistance(p, backColours);
                 double foreLikeness = toFore + toBack > 0 ? toBack / (toFore + toBack) : 0.5;
-                AddEdgePair(graph, source, node, foreLikeness, 0);
-                AddEdgePair(graph, node, sink, 1 - foreLikeness, 0);
+                long toSource = (long)(foreLikeness * Scale); // a tie leans to the background
+                AddEdgePair(graph, source, node, toSource, 0);
+                AddEdgePair(graph, node, sink, Scale - toSource, 0);
             }
             if (x + 1 < width)
             {
-                double weight = Lambda * std::exp(-beta * SquaredColourDistance(p, p + 3));
+                long weight = std::lround(Scale * Lambda * std::exp(-beta * SquaredColourDistance(p, p + 3)));
                 AddEdgePair(graph, node, node + 1, weight, weight);
             }
             if (y + 1 < height)
             {
-                double weight = Lambda * std::exp(-beta * SquaredColourDistance(p, p + stride));
+                long weight = std::lround(Scale * Lambda * std::exp(-beta * SquaredColourDistance(p, p + stride)));
                 AddEdgePair(graph, node, node + width, weight, weight);
             }
         }
