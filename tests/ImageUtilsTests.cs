@@ -14,6 +14,18 @@ public class ImageUtilsTests
         return new Bitmap(new MemoryStream(data));
     }
 
+    private static string ThreeFrameGif(TestFolder folder, string name, List<int> frameDurations = null)
+    {
+        var frames = new List<string>
+        {
+            folder.Image("red.png", 120, 80, Color.Red, ImageFormat.Png),
+            folder.Image("green.png", 120, 80, Color.Lime, ImageFormat.Png),
+            folder.Image("blue.png", 60, 40, Color.Blue, ImageFormat.Png)
+        };
+        GifUtils.CreateGif(frames, 5, folder.File(name), frameDurations);
+        return folder.File(name);
+    }
+
     [Fact]
     public void LandscapeThumbnailGetsTheLandscapeOverlayFitsTheBoxAndIsCached()
     {
@@ -77,14 +89,8 @@ public class ImageUtilsTests
     {
         using (var folder = new TestFolder())
         {
-            var frames = new List<string>
-            {
-                folder.Image("1.png", 120, 80, Color.Red, ImageFormat.Png),
-                folder.Image("2.png", 120, 80, Color.Green, ImageFormat.Png),
-                folder.Image("3.png", 60, 40, Color.Blue, ImageFormat.Png)
-            };
-            string gif = folder.File("anim.gif");
-            GifUtils.CreateGif(frames, 5, gif, new List<int> { 100, 300 });
+            // the third frame is smaller and gets the default delay
+            string gif = ThreeFrameGif(folder, "anim.gif", new List<int> { 100, 300 });
 
             string overlaid = folder.File("overlaid.gif");
             using (var original = new Bitmap(gif))
@@ -142,18 +148,6 @@ public class ImageUtilsTests
                 Assert.Equal(new Size(320, 200), output.Size);
             }
         }
-    }
-
-    private static string ThreeFrameGif(TestFolder folder, string name)
-    {
-        var frames = new List<string>
-        {
-            folder.Image("red.png", 120, 80, Color.Red, ImageFormat.Png),
-            folder.Image("green.png", 120, 80, Color.Lime, ImageFormat.Png),
-            folder.Image("blue.png", 120, 80, Color.Blue, ImageFormat.Png)
-        };
-        GifUtils.CreateGif(frames, 10, folder.File(name));
-        return folder.File(name);
     }
 
     [Fact]

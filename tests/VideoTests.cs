@@ -110,18 +110,6 @@ public class VideoTests : IDisposable
         Assert.Equal(new Size(320, 240), new Size(info.Width, info.Height));
         Assert.InRange(info.Duration.TotalSeconds, 2.9, 3.2);
         Assert.Equal("aac", info.AudioFormat);
-
-        // with an overlay too, the overlay lies on the source's part only; a silent promo gets silence
-        string withBoth = _folder.File("both.mp4");
-        VideoUtils.ConvertVideoFile(Video("sound.avi", 320, 240, 1), Overlay("overlay.png", 320, 240, Color.Red), silentSource, withBoth);
-        info = _converter.GetVideoFileInfo(withBoth);
-        Assert.InRange(info.Duration.TotalSeconds, 2.9, 3.2);
-        using (Bitmap promoFrame = Frame(withBoth, 1.0))
-        using (Bitmap sourceFrame = Frame(withBoth, 2.5))
-        {
-            Assert.False(IsRed(promoFrame.GetPixel(40, 40)));
-            Assert.True(IsRed(sourceFrame.GetPixel(40, 40)));
-        }
     }
 
     [Fact]
@@ -193,17 +181,21 @@ public class VideoTests : IDisposable
     [Fact]
     public void ReEncodedVideoCarriesOverlayAndPromoAndIsTheVideosSourceData()
     {
+        // the overlay lies on the source's part only; a silent promo gets silence
         string video = Video("party.avi", 320, 240, 1);
-        byte[] promo = File.ReadAllBytes(Video("promo.mp4", 320, 240, 1));
+        byte[] promo = File.ReadAllBytes(Video("promo.mp4", 320, 240, 2, sound: false));
         ImageUtils.GetReEncodedVideo(video, "event3", TestFolder.Overlay(320, 240, Color.Red), promo);
 
         string reEncoded = ImageUtils.GetVideoThumbPath(video, "event3");
         Assert.Equal(Path.Combine(_folder.Path, "thumbs"), Path.GetDirectoryName(reEncoded));
         VideoFileInfo info = _converter.GetVideoFileInfo(reEncoded);
-        Assert.InRange(info.Duration.TotalSeconds, 1.9, 2.2);
-        using (Bitmap frame = Frame(reEncoded, 1.5))
+        Assert.InRange(info.Duration.TotalSeconds, 2.9, 3.2);
+        Assert.Equal("aac", info.AudioFormat);
+        using (Bitmap promoFrame = Frame(reEncoded, 1.0))
+        using (Bitmap sourceFrame = Frame(reEncoded, 2.5))
         {
-            Assert.True(IsRed(frame.GetPixel(40, 40)));
+            Assert.False(IsRed(promoFrame.GetPixel(40, 40)));
+            Assert.True(IsRed(sourceFrame.GetPixel(40, 40)));
         }
         Assert.Equal(File.ReadAllBytes(reEncoded), ImageUtils.GetSourceData(video, "event3", null, null));
     }

@@ -123,8 +123,6 @@ namespace SmugMugServer
             {
                 { "User", new JObject
                     {
-                        { "NickName", "tester" },
-                        { "Uri", UserUri },
                         { "Uris", new JObject
                             {
                                 { "UserAlbums", new JObject { { "Uri", UserUri + "!albums" } } },
@@ -142,7 +140,7 @@ namespace SmugMugServer
             int start = int.Parse(request.QueryString["start"] ?? "1");
             int count = int.Parse(request.QueryString["count"] ?? _pageSize.ToString());
             List<JObject> page = _albums.Skip(start - 1).Take(count).ToList();
-            var pages = new JObject { { "Total", _albums.Count }, { "Start", start }, { "Count", page.Count }, { "RequestedCount", count } };
+            var pages = new JObject();
             if (start - 1 + count < _albums.Count)
             {
                 pages.Add("NextPage", string.Format("{0}!albums?start={1}&count={2}", UserUri, start + count, count));
@@ -169,9 +167,7 @@ namespace SmugMugServer
             else
             {
                 _folders.Add(folderPath);
-                folder["UrlPath"] = folderPath;
-                folder["Uri"] = RootFolderUri + folderPath;
-                Reply(context, 201, Response(new JObject { { "Folder", folder } }));
+                Reply(context, 201, Response(new JObject { { "Folder", new JObject { { "Uri", RootFolderUri + folderPath } } } }));
             }
         }
 
@@ -223,14 +219,7 @@ namespace SmugMugServer
                 Reply(context, 200, new JObject
                 {
                     { "stat", "ok" },
-                    { "method", "smugmug.upload" },
-                    { "Image", new JObject
-                        {
-                            { "ImageUri", "/api/v2/image/" + imageKey },
-                            { "AlbumImageUri", albumUri + "/image/" + imageKey },
-                            { "URL", BaseAddress(context) + album["UrlPath"] + "/i-" + imageKey }
-                        }
-                    }
+                    { "Image", new JObject { { "URL", BaseAddress(context) + album["UrlPath"] + "/i-" + imageKey } } }
                 });
             }
         }
