@@ -67,12 +67,27 @@ public class ImageUtilsTests
                 image.Write(source);
             }
 
-            using (Bitmap thumb = Load(ImageUtils.GetImage(source, "event1", null, null, null)))
+            // the same with a big-endian ("MM") EXIF: an APP1 segment after the SOI, one IFD entry 0x0112 SHORT 6
+            string bigEndian = folder.Image("turned-mm.jpg", 300, 200, Color.White, ImageFormat.Jpeg);
+            byte[] jpeg = File.ReadAllBytes(bigEndian);
+            byte[] app1 = { 0xFF, 0xE1, 0, 34, (byte)'E', (byte)'x', (byte)'i', (byte)'f', 0, 0,
+                (byte)'M', (byte)'M', 0, 42, 0, 0, 0, 8, 0, 1, 0x01, 0x12, 0, 3, 0, 0, 0, 1, 0, 6, 0, 0, 0, 0, 0, 0 };
+            using (var stream = File.Create(bigEndian))
             {
-                Assert.Equal(new Size(200, 300), thumb.Size);
-                // the dark band along the top is turned to the right side
-                Assert.True(thumb.GetPixel(195, 150).R < 60);
-                Assert.True(thumb.GetPixel(5, 150).R > 200);
+                stream.Write(jpeg, 0, 2);
+                stream.Write(app1, 0, app1.Length);
+                stream.Write(jpeg, 2, jpeg.Length - 2);
+            }
+
+            foreach (string turned in new[] { source, bigEndian })
+            {
+                using (Bitmap thumb = Load(ImageUtils.GetImage(turned, "event1", null, null, null)))
+                {
+                    Assert.Equal(new Size(200, 300), thumb.Size);
+                    // the dark band along the top is turned to the right side
+                    Assert.True(thumb.GetPixel(195, 150).R < 60);
+                    Assert.True(thumb.GetPixel(5, 150).R > 200);
+                }
             }
         }
     }

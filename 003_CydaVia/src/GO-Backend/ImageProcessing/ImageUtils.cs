@@ -767,7 +767,7 @@ namespace ImageProcessing
 					if (image.PropertyIdList.Contains(0x0112))
 					{
 						isRotated = true;
-						switch (image.GetPropertyItem(0x0112).Value[0])
+						switch (image.GetPropertyItem(0x0112).Value[0] | image.GetPropertyItem(0x0112).Value[1])
 						{
 							case 1:
 								isRotated = false;
