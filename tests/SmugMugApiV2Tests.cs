@@ -39,6 +39,9 @@ public class SmugMugApiV2Tests : IDisposable
         Assert.Equal(new[] { party.Uri, second.Uri, atRoot.Uri }, withFolders.Keys.ToArray());
         Assert.Equal("Summer Party!::/Events/2026", withFolders[party.Uri]);
         Assert.Equal("Loose::/", withFolders[atRoot.Uri]);
+
+        // a folder name with spaces and punctuation gets a URL name, as an album name does
+        Assert.Equal("http://127.0.0.1:18734/Party-photos-/2026/Third", _api.CreateAlbumUrlWithFolder("party photos!/2026", "Third", "Public").WebUrl);
     }
 
     [Fact]

@@ -39,12 +39,12 @@ namespace CommonLibraries {
                     string partName = char.ToUpper(part[0]) + part.Substring(1);
                     dynamic jsonFolder = new JObject();
                     jsonFolder.Name = partName;
-                    jsonFolder.UrlName = partName;
+                    jsonFolder.UrlName = this.GetUrlName(partName);
                     jsonFolder.Privacy = albumPrivacy;
                     string folderJson = jsonFolder.ToString();
                     string folderAlbumsUrl = folderUri + "!folders";
                     this.ApiRequest(folderAlbumsUrl, folderJson, "POST", "application/json");
-                    folderUri += "/" + partName;
+                    folderUri += "/" + this.GetUrlName(partName);
                 }
             }
 

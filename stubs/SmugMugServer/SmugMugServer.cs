@@ -1,7 +1,8 @@
 // Stand-in for SmugMug's API v2 and its upload host, for the calls that SmugMugApiV2 makes and no
-// more: the authenticated user, the user's album list a page at a time, new folders and albums, and
-// the upload. It listens on 127.0.0.1 at the port from its command line, keeps its state in memory,
-// and checks each request's OAuth 1.0a signature against the key and secrets it was started with.
+// more: the authenticated user, the user's album list a page at a time with the fields that _filter
+// names, new folders and albums, and the upload. It listens on 127.0.0.1 at the port from its command
+// line, keeps its state in memory, and checks each request's OAuth 1.0a signature against the key and
+// secrets it was started with.
 // Usage: SmugMugServer.exe port consumerKey consumerSecret token tokenSecret [pageSize]
 using System;
 using System.Collections.Generic;
@@ -10,6 +11,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 
@@ -139,11 +141,14 @@ namespace SmugMugServer
         {
             int start = int.Parse(request.QueryString["start"] ?? "1");
             int count = int.Parse(request.QueryString["count"] ?? _pageSize.ToString());
-            List<JObject> page = _albums.Skip(start - 1).Take(count).ToList();
+            // _filter names the only fields each album is answered with
+            string[] fields = (request.QueryString["_filter"] ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            List<JObject> page = _albums.Skip(start - 1).Take(count)
+                .Select(a => fields.Length == 0 ? a : new JObject(a.Properties().Where(p => fields.Contains(p.Name)))).ToList();
             var pages = new JObject();
             if (start - 1 + count < _albums.Count)
             {
-                pages.Add("NextPage", string.Format("{0}!albums?start={1}&count={2}", UserUri, start + count, count));
+                pages.Add("NextPage", string.Format("{0}!albums?start={1}&count={2}&_filter={3}", UserUri, start + count, count, string.Join(",", fields)));
             }
             var response = new JObject { { "Pages", pages } };
             if (page.Count > 0)
@@ -156,7 +161,11 @@ namespace SmugMugServer
         private void CreateFolder(HttpListenerContext context, string parentPath, JObject folder)
         {
             string folderPath = parentPath + "/" + (string)folder["UrlName"];
-            if (!_folders.Contains(parentPath))
+            if (!Regex.IsMatch((string)folder["UrlName"] ?? "", "^[A-Z0-9][A-Za-z0-9-]*$"))
+            {
+                Reply(context, 400, Error(400, "UrlName must start with a capital letter or digit and hold only letters, digits and dashes"));
+            }
+            else if (!_folders.Contains(parentPath))
             {
                 Reply(context, 404, Error(404, "Not Found"));
             }
