@@ -264,5 +264,8 @@ public class VideoTests : IDisposable
         var e = Assert.Throws<Exception>(() => _converter.LaunchConverter2("-i \"" + _folder.File("missing.mp4") + "\" -y out.mp4"));
         Assert.Contains("FFMPEG log:", e.Message);
         Assert.Contains("No such file or directory", e.Message);
+
+        // a converter that can't be started is no empty log
+        Assert.Throws<VideoConverterException>(() => new VideoConverter(_folder.File("no-ffmpeg")).GetVideoFileInfo(Video("clip.mp4", 320, 240, 0.2)));
     }
 }

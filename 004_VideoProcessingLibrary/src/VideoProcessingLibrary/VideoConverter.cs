@@ -224,8 +224,9 @@ namespace VideoProcessing
           process.WaitForExit();
         }
       }
-      catch
+      catch (Exception e)
       {
+        throw new VideoConverterException(e.Message, error.ToString(), arguments);
       }
       return error.ToString();
     }
