@@ -146,7 +146,9 @@ public class VideoTests : IDisposable
     public void Video360GetsTheSphericalAtomInItsVideoTrack()
     {
         // a final mp4 is copied, anything else converted; ffmpeg reads the atom as the video stream's side data
-        string[] sources = { Video("pano.360.mp4", 320, 160, 0.5), Video("pano.3603d.avi", 320, 320, 0.5) };
+        string fastStart = _folder.File("fast.360.mp4"); // its index before the media data
+        _converter.LaunchConverter2(string.Format("-i \"{0}\" -c copy -movflags +faststart -y \"{1}\"", Video("clip.mp4", 320, 160, 0.5), fastStart));
+        string[] sources = { Video("pano.360.mp4", 320, 160, 0.5), Video("pano.3603d.avi", 320, 320, 0.5), fastStart };
         for (int i = 0; i < sources.Length; i++)
         {
             string output = _folder.File("out" + i + ".mp4");
@@ -156,6 +158,7 @@ public class VideoTests : IDisposable
             Assert.Contains("spherical: equirectangular", log);
             Assert.Equal(i == 1, log.Contains("stereo3d: top and bottom"));
             Assert.Equal("h264", _converter.GetVideoFileInfo(output).VideoFormat);
+            Assert.Equal("", _converter.LaunchConverter(string.Format("-v error -i \"{0}\" -f null -", output)));
         }
     }
 

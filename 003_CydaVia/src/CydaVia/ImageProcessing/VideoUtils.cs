@@ -407,7 +407,7 @@ namespace ImageProcessing
                         int atomLength = 4 + 4 + 16 + metadataLength; // atom size int32, 'uuid' string, uuid data, xml data (metadataLength could be less after removing null byte)
                         
                         // Create the additional atom pieces (header, uuid, xml)
-                        destStream = new FileStream(tempFilename, FileMode.Create, FileAccess.Write);
+                        destStream = new FileStream(tempFilename, FileMode.Create, FileAccess.ReadWrite);
 
                         // Copy everything before the 'moov' atom
                         CopyData(sourceStream, destStream, 0, moovAtom.Position);
@@ -428,6 +428,9 @@ namespace ImageProcessing
 
                         // Copy everything after 'trak'
                         CopyData(sourceStream, destStream, (trakAtom.Position + trakAtom.Size), sourceStream.Length);
+
+                        // Media data after 'moov' (as in fast-start files) moved by the new atom: so do its chunk offsets
+                        ShiftChunkOffsets(destStream, moovAtom.Position, moovAtom.Position + moovAtom.Size + atomLength, moovAtom.Position + moovAtom.Size, atomLength);
 
                         destStream.Close();
 
@@ -545,6 +548,43 @@ namespace ImageProcessing
             }
 
             return false;
+        }
+
+        private static void ShiftChunkOffsets(Stream stream, long position, long end, long movedFrom, int shift)
+        {
+            while (position < end)
+            {
+                stream.Seek(position, SeekOrigin.Begin);
+                Mp4Atom atom = LoadAtom(stream);
+                if (atom == null || atom.Size < 8) break;
+
+                if (atom.Name == "moov" || atom.Name == "trak" || atom.Name == "mdia" || atom.Name == "minf" || atom.Name == "stbl")
+                {
+                    ShiftChunkOffsets(stream, atom.Position + 8, atom.Position + atom.Size, movedFrom, shift);
+                }
+                else if (atom.Name == "stco" || atom.Name == "co64")
+                {
+                    // Skip version and flags, read the entry count, then each 32 or 64 bit offset (big endian)
+                    byte[] data = new byte[atom.Name == "stco" ? 4 : 8];
+                    stream.Seek(atom.Position + 12, SeekOrigin.Begin);
+                    stream.Read(data, 0, 4);
+                    long count = ((long)data[0] << 24) | ((long)data[1] << 16) | ((long)data[2] << 8) | data[3];
+                    for (long i = 0; i < count; i++)
+                    {
+                        stream.Read(data, 0, data.Length);
+                        long offset = 0;
+                        foreach (byte b in data) offset = (offset << 8) | b;
+                        if (offset < movedFrom) continue;
+
+                        offset += shift;
+                        for (int b = data.Length - 1; b >= 0; b--, offset >>= 8) data[b] = (byte)offset;
+                        stream.Seek(-data.Length, SeekOrigin.Current);
+                        stream.Write(data, 0, data.Length);
+                    }
+                }
+
+                position = atom.Position + atom.Size;
+            }
         }
 
         private static void WriteInt32(Stream stream, int i)
