@@ -196,6 +196,25 @@ public class ImageUtilsTests
     }
 
     [Fact]
+    public void GifTestModeOverlayFollowsTheGifsShape()
+    {
+        using (var folder = new TestFolder())
+        {
+            // no GIF overlay: a portrait GIF gets the portrait test overlay, a landscape one without its own none
+            string tall = folder.File("tall.gif");
+            GifUtils.CreateGif(new List<string> { folder.Image("tall.png", 80, 120, Color.Blue, ImageFormat.Png), folder.File("tall.png") }, 5, tall);
+            byte[] portrait = TestFolder.Overlay(80, 120, Color.Red);
+            using (var image = new MagickImage(ImageUtils.GetImage(tall, "event1", null, null, null, portrait, null)))
+            {
+                IMagickColor<byte> overlaid = image.GetPixels().GetPixel(20, 40).ToColor();
+                Assert.True(overlaid.R > 200 && overlaid.B < 60, overlaid.ToString());
+            }
+            string wide = ThreeFrameGif(folder, "wide.gif");
+            Assert.Equal(File.ReadAllBytes(wide), ImageUtils.GetImage(wide, "event1", null, null, null, portrait, null));
+        }
+    }
+
+    [Fact]
     public void PrintVariantCustomSizeAndTestModeOverlay()
     {
         using (var folder = new TestFolder())

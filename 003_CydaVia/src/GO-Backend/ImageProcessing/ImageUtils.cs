@@ -630,7 +630,8 @@ namespace ImageProcessing
 
 						using (var gifImage = new Bitmap(destAbsFilename))
 						{
-							if (Isportrait == true)
+							Isportrait = gifImage.Width <= gifImage.Height;
+							if (Isportrait == true && portraitOverlayTestMode != null)
 							{
 								using (var ms = new MemoryStream(portraitOverlayTestMode))
 								{
@@ -639,7 +640,7 @@ namespace ImageProcessing
 								GifUtils.ApplyOverlayToGif(gifImage, testTransparentGIF, intermediateFile);
 							}
 
-							else if (Isportrait == false)
+							else if (Isportrait == false && landscapeOverlayTestMode != null)
 							{
 								using (var ms = new MemoryStream(landscapeOverlayTestMode))
 								{
@@ -649,8 +650,11 @@ namespace ImageProcessing
 							}
 						}
 
-						File.Copy(intermediateFile, destAbsFilename, true);
-						File.Delete(intermediateFile);
+						if (testTransparentGIF != null)
+						{
+							File.Copy(intermediateFile, destAbsFilename, true);
+							File.Delete(intermediateFile);
+						}
 					}
 				}
 			}
