@@ -155,6 +155,7 @@ namespace ImageProcessing
             streamOut.Seek(0, SeekOrigin.Begin);
             File.WriteAllBytes(outputFilename, streamOut.ToArray());
             streamOut.Dispose();
+            originalImage.Dispose();
         }
 
     }
