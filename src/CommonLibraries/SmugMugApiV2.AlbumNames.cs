@@ -16,13 +16,13 @@ namespace CommonLibraries
         public Dictionary<string, string> GetAlbumNames()
         {
             // get the authenticated user and its album URI
-            dynamic aurh = JToken.Parse(ApiRequest("/api/v2!authuser", null, "GET", "application/json"));
-            dynamic resp = aurh.Response.User;
-            dynamic uri = resp.Uris;
-            string urlstr = uri.UserAlbums.Uri;
-            string nde = uri.Node.Uri;
-            string flurl = uri.Folder.Uri;
-            string requestURL = urlstr;
+            dynamic authUser = JToken.Parse(ApiRequest("/api/v2!authuser", null, "GET", "application/json"));
+            dynamic user = authUser.Response.User;
+            dynamic uris = user.Uris;
+            string albumsUri = uris.UserAlbums.Uri;
+            string nodeUri = uris.Node.Uri;
+            string folderUri = uris.Folder.Uri;
+            string requestURL = albumsUri;
             Dictionary<string, string> albumNames = new Dictionary<string, string>();
 
             // additional parameters to add in
@@ -61,18 +61,18 @@ namespace CommonLibraries
             while (albumNames.Count < 100)
             {
                 // request the current page of albums
-                dynamic resultP = JToken.Parse(ApiRequest(requestURL, null, "GET", "application/json"));
-                dynamic resp2 = resultP.Response != null ? resultP.Response : null;
+                dynamic page = JToken.Parse(ApiRequest(requestURL, null, "GET", "application/json"));
+                dynamic pageResponse = page.Response;
 
                 // stop when there is no response
-                if (resp2 == null)
+                if (pageResponse == null)
                 {
                     break;
                 }
 
                 // A JSON array
-                dynamic albums = resp2.Album != null ? resp2.Album : null;
-                dynamic netpg = resp2.Pages != null ? resp2.Pages : null;
+                dynamic albums = pageResponse.Album;
+                dynamic pages = pageResponse.Pages;
 
                 // section handles everything if albums doesn't equal null
                 if (albums != null)
@@ -85,10 +85,10 @@ namespace CommonLibraries
                     }
                 }
 
-                // handle pages if netpg doesn't equal null, otherwise stop
-                if (netpg != null && resp2.Pages.NextPage != null)
+                // go on to the next page if there is one, otherwise stop
+                if (pages != null && pages.NextPage != null)
                 {
-                    requestURL = netpg.NextPage;
+                    requestURL = pages.NextPage;
                 }
                 else
                 {

@@ -11,9 +11,9 @@ namespace CommonLibraries {
             dynamic response = JToken.Parse(this.ApiRequest("/api/v2!authuser", null, "GET", "application/json"));
             var uris = response.Response.User.Uris;
 
-            string uri = uris.UserAlbums.Uri;
+            string albumsUri = uris.UserAlbums.Uri;
 
-            string webUri = uris.Node.Uri;
+            string nodeUri = uris.Node.Uri;
             string rootFolderUri = uris.Folder.Uri;
             if ((albumPrivacy != "Public")
                         && (albumPrivacy != "Private")
