@@ -26,7 +26,7 @@ namespace ImageProcessing
             int bestWidth = 0;
             int bestHeight = 0;
 
-            int c = 0;
+            int frameIndex = 0;
             foreach (string frameFilename in frames)
             {
                 Bitmap frame = new Bitmap(frameFilename);
@@ -62,13 +62,13 @@ namespace ImageProcessing
                 quantized = new Bitmap(new MemoryStream(image.ToByteArray(MagickFormat.Png)));
                 image.Dispose();
                 
-                int d = (frameDurations != null && c < frameDurations.Count) ? frameDurations[c] : delayPerFrame;
-                gifEncoder.SetDelay(d);
+                int delay = (frameDurations != null && frameIndex < frameDurations.Count) ? frameDurations[frameIndex] : delayPerFrame;
+                gifEncoder.SetDelay(delay);
                 gifEncoder.AddFrame(quantized);
 
                 frame.Dispose();
                 quantized.Dispose();
-                c++;
+                frameIndex++;
             }
 
             gifEncoder.Finish();

@@ -1066,22 +1066,22 @@ namespace ImageProcessing
 		public static byte[] AddPlayButtonOverlay(byte[] inputImage)
 		{
 			using (MemoryStream inputImageMS = new MemoryStream(inputImage))
-			using (Image inputImgage = Image.FromStream(inputImageMS))
+			using (Image image = Image.FromStream(inputImageMS))
 			using (Image playButtonOverlay = Image.FromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "video_play_overlay.png")))
 			{
-				Size playButtonSize = Resize(playButtonOverlay.Size, new Size(inputImgage.Size.Width / 3, inputImgage.Size.Height / 3));
+				Size playButtonSize = Resize(playButtonOverlay.Size, new Size(image.Size.Width / 3, image.Size.Height / 3));
 
-				using (var g = Graphics.FromImage(inputImgage))
+				using (var g = Graphics.FromImage(image))
 				{
-					int playButtonX = (inputImgage.Width - playButtonSize.Width) / 2;
-					int playButtonY = (inputImgage.Height - playButtonSize.Height) / 2;
+					int playButtonX = (image.Width - playButtonSize.Width) / 2;
+					int playButtonY = (image.Height - playButtonSize.Height) / 2;
 
 					g.DrawImage(playButtonOverlay, playButtonX, playButtonY, playButtonSize.Width, playButtonSize.Height);
 					g.Save();
 				}
 				using (var outputImageMS = new MemoryStream())
 				{
-					inputImgage.Save(outputImageMS, ImageFormat.Jpeg);
+					image.Save(outputImageMS, ImageFormat.Jpeg);
 					return outputImageMS.ToArray();
 				}
 			}
@@ -1090,22 +1090,22 @@ namespace ImageProcessing
 		public static byte[] Add360PlayButtonOverlay(byte[] inputImage)
 		{
 			using (MemoryStream inputImageMS = new MemoryStream(inputImage))
-			using (Image inputImgage = Image.FromStream(inputImageMS))
+			using (Image image = Image.FromStream(inputImageMS))
 			using (Image playButtonOverlay = Image.FromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "360_play_overlay.png")))
 			{
-				Size playButtonSize = Resize(playButtonOverlay.Size, new Size(inputImgage.Size.Width / 3, inputImgage.Size.Height / 3));
+				Size playButtonSize = Resize(playButtonOverlay.Size, new Size(image.Size.Width / 3, image.Size.Height / 3));
 
-				using (var g = Graphics.FromImage(inputImgage))
+				using (var g = Graphics.FromImage(image))
 				{
-					int playButtonX = (inputImgage.Width - playButtonSize.Width) / 2;
-					int playButtonY = (inputImgage.Height - playButtonSize.Height) / 2;
+					int playButtonX = (image.Width - playButtonSize.Width) / 2;
+					int playButtonY = (image.Height - playButtonSize.Height) / 2;
 
 					g.DrawImage(playButtonOverlay, playButtonX, playButtonY, playButtonSize.Width, playButtonSize.Height);
 					g.Save();
 				}
 				using (var outputImageMS = new MemoryStream())
 				{
-					inputImgage.Save(outputImageMS, ImageFormat.Jpeg);
+					image.Save(outputImageMS, ImageFormat.Jpeg);
 					return outputImageMS.ToArray();
 				}
 			}
@@ -1114,22 +1114,22 @@ namespace ImageProcessing
 		public static byte[] AddGifPlayButtonOverlay(byte[] inputImage)
 		{
 			using (MemoryStream inputImageMS = new MemoryStream(inputImage))
-			using (Image inputImgage = Image.FromStream(inputImageMS))
+			using (Image image = Image.FromStream(inputImageMS))
 			using (Image playButtonOverlay = Image.FromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gif_play_overlay.png")))
 			{
-				Size playButtonSize = Resize(playButtonOverlay.Size, new Size(inputImgage.Size.Width / 3, inputImgage.Size.Height / 3));
+				Size playButtonSize = Resize(playButtonOverlay.Size, new Size(image.Size.Width / 3, image.Size.Height / 3));
 
-				using (var g = Graphics.FromImage(inputImgage))
+				using (var g = Graphics.FromImage(image))
 				{
-					int playButtonX = (inputImgage.Width - playButtonSize.Width) / 2;
-					int playButtonY = (inputImgage.Height - playButtonSize.Height) / 2;
+					int playButtonX = (image.Width - playButtonSize.Width) / 2;
+					int playButtonY = (image.Height - playButtonSize.Height) / 2;
 
 					g.DrawImage(playButtonOverlay, playButtonX, playButtonY, playButtonSize.Width, playButtonSize.Height);
 					g.Save();
 				}
 				using (var outputImageMS = new MemoryStream())
 				{
-					inputImgage.Save(outputImageMS, ImageFormat.Jpeg);
+					image.Save(outputImageMS, ImageFormat.Jpeg);
 					return outputImageMS.ToArray();
 				}
 			}
@@ -1233,16 +1233,16 @@ namespace ImageProcessing
 
 		private static void Add360MetadataToImage(string imageFilename)
 		{
-			ExifFile f = ExifFile.Read(imageFilename);
+			ExifFile exifFile = ExifFile.Read(imageFilename);
 
-			ExifAscii a = new ExifAscii(ExifTag.Make, "RICOH");
-			ExifProperty xmlCreatotTool = ExifPropertyFactory.Get(a.Interoperability, f.ByteOrder, a.IFD);
-			f.Properties.Add(ExifTag.Make, xmlCreatotTool);
+			ExifAscii make = new ExifAscii(ExifTag.Make, "RICOH");
+			ExifProperty makeProperty = ExifPropertyFactory.Get(make.Interoperability, exifFile.ByteOrder, make.IFD);
+			exifFile.Properties.Add(ExifTag.Make, makeProperty);
 
-			ExifAscii b = new ExifAscii(ExifTag.Model, "RICOH THETA S");
-			ExifProperty xmlModel = ExifPropertyFactory.Get(b.Interoperability, f.ByteOrder, b.IFD);
-			f.Properties.Add(ExifTag.Model, xmlModel);
-			f.Save(imageFilename);
+			ExifAscii model = new ExifAscii(ExifTag.Model, "RICOH THETA S");
+			ExifProperty modelProperty = ExifPropertyFactory.Get(model.Interoperability, exifFile.ByteOrder, model.IFD);
+			exifFile.Properties.Add(ExifTag.Model, modelProperty);
+			exifFile.Save(imageFilename);
 		}
 
 		public static byte[] Get360Full3DImage(string sourceImageAbsPath, string eventId)
