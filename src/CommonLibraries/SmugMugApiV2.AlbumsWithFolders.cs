@@ -6,7 +6,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using System.Runtime.Serialization.Json;
 using Ionic.Zip;
-using EventHandler = System.EventHandler;
 using System.Security.Cryptography.X509Certificates;
 
 namespace CommonLibraries

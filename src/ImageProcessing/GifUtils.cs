@@ -101,7 +101,6 @@ namespace ImageProcessing
 
                 
                 List<int> frameDurations = new List<int>();
-                double totalSeconds = 0;
                 for (int i = 0; i < numframes; i++)
                 {
                     gifImg.SelectActiveFrame(FrameDimension.Time, i);
@@ -109,7 +108,6 @@ namespace ImageProcessing
                     // Delay (GDI+ lists every frame's, libgdiplus only the selected frame's)
                     if (times.Length <= 4 * i) times = gifImg.GetPropertyItem(0x5100).Value;
                     int frameDelay = BitConverter.ToInt32(times, times.Length > 4 * i ? 4 * i : 0);
-                    totalSeconds += (double)frameDelay / (double)100;
 
                     fname = Path.Combine(tmpFolder, String.Format("{0:0000}.gif", i + 1));
 
