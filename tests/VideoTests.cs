@@ -179,6 +179,7 @@ public class VideoTests : IDisposable
         Assert.False(ImageUtils.DoAllThumbnailsForVideoExist("event2", video));
         ImageUtils.GenerateAllThumbnailsForVideo("event2", video, overlay, null, null, null);
         Assert.True(ImageUtils.DoAllThumbnailsForVideoExist("event2", video));
+        Assert.True(File.Exists(ImageUtils.GetThumbPath(video, "event2", null, IgnoreNullResolution: true))); // and the original size is kept
     }
 
     [Fact]

@@ -1047,7 +1047,6 @@ namespace ImageProcessing
 			string fileTimeStamp = GetFileTimeStamp(sourceVideoAbsPath);
 			string originalSizeFilename = GetThumbPath(sourceVideoAbsPath, eventId, resolution: null, fileTimeStamp: fileTimeStamp, IgnoreNullResolution: true);
 			File.Copy(destAbsFilename, originalSizeFilename, overwrite: true);
-			File.Delete(originalSizeFilename);
 		}
 
 		/// <summary>
