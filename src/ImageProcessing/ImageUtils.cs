@@ -41,10 +41,7 @@ namespace ImageProcessing
 
 		public static Image ImageFromByte(byte[] byteArrayIn)
 		{
-			using (var ms = new MemoryStream(byteArrayIn))
-			{
-				return Image.FromStream(ms);
-			}
+			return Image.FromStream(new MemoryStream(byteArrayIn));
 		}
 
 		public static byte[] ImageToByteArray(Image image)
@@ -513,9 +510,11 @@ namespace ImageProcessing
 						using (var overlayImg = Image.FromFile(tempOverlayFilenameAbsPath))
 						{
 							// do the overlay
-							Graphics g = Graphics.FromImage(video_thumb);
-							g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-							g.DrawImage(overlayImg, 0, 0, video_thumb.Width, video_thumb.Height);
+							using (Graphics g = Graphics.FromImage(video_thumb))
+							{
+								g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+								g.DrawImage(overlayImg, 0, 0, video_thumb.Width, video_thumb.Height);
+							}
 						}
 						try { File.Delete(tempOverlayFilenameAbsPath); }
 						catch { };
@@ -634,19 +633,19 @@ namespace ImageProcessing
 							if (Isportrait == true && portraitOverlayTestMode != null)
 							{
 								using (var ms = new MemoryStream(portraitOverlayTestMode))
+								using (testTransparentGIF = new Bitmap(ms))
 								{
-									testTransparentGIF = new Bitmap(ms);
+									GifUtils.ApplyOverlayToGif(gifImage, testTransparentGIF, intermediateFile);
 								}
-								GifUtils.ApplyOverlayToGif(gifImage, testTransparentGIF, intermediateFile);
 							}
 
 							else if (Isportrait == false && landscapeOverlayTestMode != null)
 							{
 								using (var ms = new MemoryStream(landscapeOverlayTestMode))
+								using (testTransparentGIF = new Bitmap(ms))
 								{
-									testTransparentGIF = new Bitmap(ms);
+									GifUtils.ApplyOverlayToGif(gifImage, testTransparentGIF, intermediateFile);
 								}
-								GifUtils.ApplyOverlayToGif(gifImage, testTransparentGIF, intermediateFile);
 							}
 						}
 
@@ -674,8 +673,10 @@ namespace ImageProcessing
 					if (Is360Degree3DFile(sourceImageAbsPath))
 					{
 						var newImage = new Bitmap(complete360Image.Width, complete360Image.Height / 2);
-						Graphics newG = Graphics.FromImage(newImage);
-						newG.DrawImage(complete360Image, 0, 0, complete360Image.Width, complete360Image.Height);
+						using (Graphics newG = Graphics.FromImage(newImage))
+						{
+							newG.DrawImage(complete360Image, 0, 0, complete360Image.Width, complete360Image.Height);
+						}
 						complete360Image.Dispose();
 						complete360Image = newImage;
 					}
@@ -722,10 +723,12 @@ namespace ImageProcessing
 							{
 								Image tmpImage = image;
 								Bitmap newImage = new Bitmap(tmpImage.Width, tmpImage.Height);
-								Graphics newG = Graphics.FromImage(newImage);
-								newG.InterpolationMode = InterpolationMode.HighQualityBicubic;
-								newG.DrawImage(tmpImage, 0, 0, tmpImage.Width, tmpImage.Height);
-								newG.DrawImage(overlayImg, 0, 0, tmpImage.Width, tmpImage.Height);
+								using (Graphics newG = Graphics.FromImage(newImage))
+								{
+									newG.InterpolationMode = InterpolationMode.HighQualityBicubic;
+									newG.DrawImage(tmpImage, 0, 0, tmpImage.Width, tmpImage.Height);
+									newG.DrawImage(overlayImg, 0, 0, tmpImage.Width, tmpImage.Height);
+								}
 								tmpImage.Dispose();
 								image = newImage;
 							}
@@ -833,6 +836,7 @@ namespace ImageProcessing
 						newImage = image;
 					}
 
+					Image overlaidImage = newImage;
 					if (isPortrait == true && portraitOverlayTestMode != null)
 					{
 						newImage = AddOverlay(portraitOverlayTestMode, newImage, isPortrait);
@@ -841,6 +845,8 @@ namespace ImageProcessing
 					{
 						newImage = AddOverlay(landscapeOverlayTestMode, newImage, isPortrait);
 					}
+					if (overlaidImage != image && overlaidImage != newImage)
+						overlaidImage.Dispose();
 
 					if (isAnimGifFile == false && resolution == null && image == newImage && !isRotated && customImageSize == null)
 					{
@@ -885,6 +891,8 @@ namespace ImageProcessing
 
 						}
 					}
+					if (newImage != image)
+						newImage.Dispose();
 				}
 			}
 
@@ -1314,7 +1322,7 @@ namespace ImageProcessing
 			{
 				// Get frame at specified time, return portrait or landscape version as appropriate
 				VideoUtils.GetPreviewImage(videoFilename, null, videoFrameTempFilename, frameTime, false);
-				videoFrameImage = new Bitmap(videoFrameTempFilename);
+				videoFrameImage = new Bitmap(new MemoryStream(File.ReadAllBytes(videoFrameTempFilename)));
 
 				byte[] overlayData = null;
 				if (videoFrameImage.Width >= videoFrameImage.Height && landscapeOverlayData != null)
