@@ -27,51 +27,63 @@ namespace ImageProcessing
             int bestHeight = 0;
 
             int frameIndex = 0;
-            foreach (string frameFilename in frames)
+            try
             {
-                Bitmap frame = new Bitmap(frameFilename);
-                if (bestWidth == 0 || bestHeight == 0)
+                foreach (string frameFilename in frames)
                 {
-                    if (frame != null)
+                    Bitmap frame = new Bitmap(frameFilename);
+                    try
                     {
-                        bestWidth = frame.Width;
-                        bestHeight = frame.Height;
-                    }
-                }
+                        if (bestWidth == 0 || bestHeight == 0)
+                        {
+                            if (frame != null)
+                            {
+                                bestWidth = frame.Width;
+                                bestHeight = frame.Height;
+                            }
+                        }
 
-                if (frame != null)
-                {
-                    if (frame.Width != bestWidth || frame.Height != bestHeight)
+                        if (frame != null)
+                        {
+                            if (frame.Width != bestWidth || frame.Height != bestHeight)
+                            {
+                                var temp = ResizeFrame(frame, bestWidth, bestHeight);
+                                frame.Dispose();
+                                frame = temp;
+                            }
+                        }
+
+                        Bitmap quantized = null;
+                        // convert this frame to use a 256 (or less) color palette
+
+                        using (var image = new MagickImage(ImageUtils.GetImage(frame, null)))
+                        {
+                            image.Quantize(new QuantizeSettings()
+                            {
+                               Colors = 256,
+                               DitherMethod = DitherMethod.FloydSteinberg
+                            });
+
+                            quantized = new Bitmap(new MemoryStream(image.ToByteArray(MagickFormat.Png)));
+                        }
+                        
+                        int delay = (frameDurations != null && frameIndex < frameDurations.Count) ? frameDurations[frameIndex] : delayPerFrame;
+                        gifEncoder.SetDelay(delay);
+                        gifEncoder.AddFrame(quantized);
+
+                        quantized.Dispose();
+                        frameIndex++;
+                    }
+                    finally
                     {
-                        var temp = ResizeFrame(frame, bestWidth, bestHeight);
                         frame.Dispose();
-                        frame = temp;
                     }
                 }
-
-                Bitmap quantized = null;
-                // convert this frame to use a 256 (or less) color palette
-
-                var image = new MagickImage(ImageUtils.GetImage(frame, null));
-                image.Quantize(new QuantizeSettings()
-                {
-                   Colors = 256,
-                   DitherMethod = DitherMethod.FloydSteinberg
-                });
-
-                quantized = new Bitmap(new MemoryStream(image.ToByteArray(MagickFormat.Png)));
-                image.Dispose();
-                
-                int delay = (frameDurations != null && frameIndex < frameDurations.Count) ? frameDurations[frameIndex] : delayPerFrame;
-                gifEncoder.SetDelay(delay);
-                gifEncoder.AddFrame(quantized);
-
-                frame.Dispose();
-                quantized.Dispose();
-                frameIndex++;
             }
-
-            gifEncoder.Finish();
+            finally
+            {
+                gifEncoder.Finish();
+            }
         }
 
         private static Bitmap ResizeFrame(Bitmap frame, int width, int height)
@@ -113,10 +125,11 @@ namespace ImageProcessing
 
                     using (Bitmap bmp = new Bitmap(gifImg.Width, gifImg.Height, PixelFormat.Format32bppArgb))
                     {
-                        Graphics g = Graphics.FromImage(bmp);
-
-                        g.DrawImage(gifImg, 0, 0, gifImg.Width, gifImg.Height);
-                        g.DrawImage(overlayImage, 0, 0, gifImg.Width, gifImg.Height);
+                        using (Graphics g = Graphics.FromImage(bmp))
+                        {
+                            g.DrawImage(gifImg, 0, 0, gifImg.Width, gifImg.Height);
+                            g.DrawImage(overlayImage, 0, 0, gifImg.Width, gifImg.Height);
+                        }
 
                         bmp.Save(fname, ImageFormat.Png);
                     }
