@@ -138,6 +138,7 @@ public class VideoTests : IDisposable
         File.WriteAllText(notAVideo, "not a video");
         var e = Assert.Throws<VideoConverterException>(() => VideoUtils.ConvertVideoFile(notAVideo, null, null, _folder.File("none.mp4")));
         Assert.Contains("Invalid data", e.Log);
+        Assert.Contains(e.Log.Split('\n'), line => line.StartsWith(notAVideo + ": Invalid data")); // ffmpeg's lines kept apart
         Assert.Contains("[VIDEO CONVERTER ARGUMENTS]", e.ToString());
         Assert.Contains("[VIDEO CONVERTER LOG]", e.ToString());
     }

@@ -186,7 +186,8 @@ namespace VideoProcessing
     {
       using (MemoryStream ms = new MemoryStream())
       using (MemoryStream myMemStream = new MemoryStream(myImage))
-      using (System.Drawing.Image thumbImage = System.Drawing.Image.FromStream(myMemStream).GetThumbnailImage(thumbWidth, thumbHeight, null, IntPtr.Zero))
+      using (System.Drawing.Image sourceImage = System.Drawing.Image.FromStream(myMemStream))
+      using (System.Drawing.Image thumbImage = sourceImage.GetThumbnailImage(thumbWidth, thumbHeight, null, IntPtr.Zero))
       {
         thumbImage.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
         return ms.ToArray();
@@ -213,8 +214,8 @@ namespace VideoProcessing
         {
           process.StartInfo = startInfo;
           process.EnableRaisingEvents = true;
-          process.OutputDataReceived += (s, args) => output.Append(args.Data);
-          process.ErrorDataReceived += (s, args) => error.Append(args.Data);
+          process.OutputDataReceived += (s, args) => { if (args.Data != null) output.AppendLine(args.Data); };
+          process.ErrorDataReceived += (s, args) => { if (args.Data != null) error.AppendLine(args.Data); };
 
           process.Start();
 
@@ -248,8 +249,8 @@ namespace VideoProcessing
       {
         process.StartInfo = startInfo;
         process.EnableRaisingEvents = true;
-        process.OutputDataReceived += (s, args) => output.Append(args.Data);
-        process.ErrorDataReceived += (s, args) => error.Append(args.Data);
+        process.OutputDataReceived += (s, args) => { if (args.Data != null) output.AppendLine(args.Data); };
+        process.ErrorDataReceived += (s, args) => { if (args.Data != null) error.AppendLine(args.Data); };
 
         process.Start();
 
