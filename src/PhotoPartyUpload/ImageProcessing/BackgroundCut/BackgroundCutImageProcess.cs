@@ -265,6 +265,8 @@ namespace PhotoPartyUpload.ImageProcessing.BackgroundCut
             }
 
             maskGraphics.Dispose();
+            originalPen.Dispose();
+            foregroundPen.Dispose();
 
             return drawnMask;
         }
