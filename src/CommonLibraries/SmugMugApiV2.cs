@@ -126,6 +126,7 @@ namespace CommonLibraries
                     string status = ((HttpWebResponse) e.Response).StatusCode.ToString ();
                     if (status == "Conflict")
                         {
+                        e.Response.Close ();
                         return status;
                         }
                     }
