@@ -214,7 +214,7 @@ namespace VideoProcessing
         {
           process.StartInfo = startInfo;
           process.EnableRaisingEvents = true;
-          process.OutputDataReceived += (s, args) => { if (args.Data != null) output.AppendLine(args.Data); };
+          process.OutputDataReceived += (s, args) => output.Append(args.Data);
           process.ErrorDataReceived += (s, args) => { if (args.Data != null) error.AppendLine(args.Data); };
 
           process.Start();
@@ -249,7 +249,7 @@ namespace VideoProcessing
       {
         process.StartInfo = startInfo;
         process.EnableRaisingEvents = true;
-        process.OutputDataReceived += (s, args) => { if (args.Data != null) output.AppendLine(args.Data); };
+        process.OutputDataReceived += (s, args) => output.Append(args.Data);
         process.ErrorDataReceived += (s, args) => { if (args.Data != null) error.AppendLine(args.Data); };
 
         process.Start();
